@@ -7,14 +7,10 @@ using BoneLib;
 using HarmonyLib;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
-using Il2CppSLZ.Marrow.Data;
-using Il2CppSLZ.Marrow.SceneStreaming;
 using MelonLoader;
 using LabFusion.Entities;
 using LabFusion.Network;
-using Il2CppSLZ;
 using UnityEngine;
-using Il2CppInterop.Runtime.Attributes;
 using UnityEngine.UI;
 
 namespace CoilHead
@@ -146,6 +142,55 @@ namespace CoilHead
         }
         private static bool Alive(AIBrain brain)=>brain!=null&&brain.gameObject.activeInHierarchy&&!brain.isDead&&brain.puppetMaster!=null&&brain.puppetMaster.isAlive&&brain.behaviour!=null&&brain.behaviour.eyeTran!=null;
         internal void Clear(){_npcs.Clear();_previous.Clear();_cursor=0;_nextRoster=0;}
+    }
+    internal enum ObserverMode { Players, NPCs, Both }
+    internal enum OutlineColor { Yellow, White, Cyan, Green, Blue, Purple, Pink, Red }
+    internal enum FusionPoseMode { Pending, HookFree, PcOutgoingHook }
+    // ViewAngle is the full cone around the eye's forward, in degrees. The sight ray passes over
+    // the observer's own body and root; its first other hit must be on the watched rig.
+    internal sealed class SightQuery
+    {
+        private static readonly Comparer<RaycastHit> Nearest=Comparer<RaycastHit>.Create((a,b)=>a.distance.CompareTo(b.distance));
+        private readonly RaycastHit[] _hits=new RaycastHit[32];
+        internal static float ViewAngle { get; set; } = 60;
+        internal static bool InCone(Vector3 eye,Vector3 forward,Vector3 point)=>Vector3.Angle(forward,point-eye)<=ViewAngle*.5f;
+        internal bool Visible(Vector3 eye,Vector3 forward,Transform observerBody,Transform watchedRoot,Vector3 point,Transform observerRoot)
+        {
+            if(!InCone(eye,forward,point))return false;
+            var toPoint=point-eye;int count=Physics.RaycastNonAlloc(eye,toPoint,_hits,toPoint.magnitude);Array.Sort(_hits,0,count,Nearest);
+            for(int i=0;i<count;i++){var hit=_hits[i].transform;if(hit==null||observerBody!=null&&hit.IsChildOf(observerBody)||observerRoot!=null&&hit.IsChildOf(observerRoot))continue;return hit.IsChildOf(watchedRoot);}
+            return true;
+        }
+    }
+    // Fusion players are rechecked at most every 0.05 s. Between checks a result stands for up to
+    // 0.35 s while the fresh gaze still holds the player in its cone, as NPC results do.
+    internal sealed class WatcherScanner
+    {
+        private sealed class Observer { internal bool Watching; internal float NextCheck, LastCheck; }
+        private readonly Dictionary<NetworkPlayer, Observer> _players = new();
+        private readonly SightQuery _sight = new();
+        internal void Scan(float now, RigManager local, List<NetworkPlayer> watchers)
+        {
+            var head=local.physicsRig.m_head.position; var pelvis=local.physicsRig.m_pelvis.position; var midsection=Vector3.Lerp(head,pelvis,.55f);
+            watchers.Clear();
+            foreach(var player in NetworkPlayer.Players)
+            {
+                var rig=player.RigRefs?.RigManager;
+                if(player.PlayerID==null||player.PlayerID.IsMe||!player.HasRig||rig==null||rig==local||!PlayerGaze.TryRead(player,now,out var eye,out var forward)){_players.Remove(player);continue;}
+                if(!_players.TryGetValue(player,out var observer))_players[player]=observer=new Observer();
+                if(now>=observer.NextCheck||now<observer.LastCheck)
+                {
+                    // Their own rig is passed over, so their body between eye and target never blocks.
+                    observer.NextCheck=now+.05f; observer.LastCheck=now; var body=rig.physicsRig!=null?rig.physicsRig.transform:rig.transform;
+                    observer.Watching=_sight.Visible(eye,forward,body,local.transform,head,rig.transform)
+                        || _sight.Visible(eye,forward,body,local.transform,midsection,rig.transform)
+                        || _sight.Visible(eye,forward,body,local.transform,pelvis,rig.transform);
+                }
+                if(observer.Watching&&now-observer.LastCheck<=.35f&&(SightQuery.InCone(eye,forward,head)||SightQuery.InCone(eye,forward,midsection)||SightQuery.InCone(eye,forward,pelvis)))watchers.Add(player);
+            }
+            foreach(var gone in _players.Keys.Where(p=>!NetworkPlayer.Players.Contains(p)).ToList())_players.Remove(gone);
+        }
+        internal void Clear()=>_players.Clear();
     }
     // A player's gaze is read only while the received pose keeps changing
     // within 0.35 s of the last change.

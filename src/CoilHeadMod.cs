@@ -11,6 +11,8 @@ using Il2CppSLZ.Marrow;
 using System;
 using System.Collections.Generic;
 
+[assembly: MelonInfo(typeof(CoilHead.CoilHeadMod), "Coil Head", "1.2.7", null)]
+
 namespace CoilHead;
 
 public sealed class CoilHeadMod : MelonMod

@@ -5,6 +5,16 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace CoilHead;
 
+/// <summary>A watcher's renderers under one root, drawn in turn from NextMesh.</summary>
+internal sealed class SilhouetteTarget
+{
+    internal SilhouetteTarget(Transform root) { AvatarRoot = root; Renderers = root.GetComponentsInChildren<Renderer>(true); }
+    internal Transform AvatarRoot { get; }
+    internal Renderer[] Renderers { get; }
+    internal int NextMesh;
+    internal bool Alive => AvatarRoot != null && AvatarRoot.gameObject.activeInHierarchy;
+}
+
 internal sealed class PlayerSilhouetteRenderer : IDisposable
 {
     private const int MaxMeshVertices = 120_000, MaxCachedVertices = 1_000_000;

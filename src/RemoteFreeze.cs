@@ -145,3 +145,32 @@ internal sealed class RemoteFreeze
         internal readonly PoseLock Pose = new(warning: m => MelonLogger.Warning(m), localOwner: false);
     }
 }
+
+/// <summary>
+/// Reads a peer's published freeze, "F|token|sequence|duration" or "R". A new token starts a
+/// lease and a higher sequence renews it; a lease not renewed within 0.75 s (a frozen peer writes
+/// every 0.4 s) lapses.
+/// </summary>
+internal sealed class RemoteFreezeLease
+{
+    private const double Renewal = .75;
+    private string? _token;
+    private long _sequence;
+    private double _until = double.NegativeInfinity;
+    internal int Duration { get; private set; } = 20;
+
+    internal bool Observe(string? value, double now)
+    {
+        // Null, "R" or a malformed value ends the lease. The token and sequence are kept, so the
+        // same write can't start it again.
+        if (value?.Split('|') is not ["F", { Length: > 0 } token, var sequenceText, var durationText] ||
+            !long.TryParse(sequenceText, out long sequence) || !int.TryParse(durationText, out int duration))
+        {
+            _until = double.NegativeInfinity; return false;
+        }
+        if (token != _token) { _token = token; Duration = duration; }
+        else if (sequence <= _sequence) return now <= _until;
+        _sequence = sequence; _until = now + Renewal;
+        return true;
+    }
+}
