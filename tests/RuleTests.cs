@@ -80,7 +80,7 @@ public sealed class RuleTests : Host
         Box(observer, 1); Box(watched, 5);
         var sight = new SightQuery();
         Assert.False(SightQuery.InCone(eye, Vector3.forward, new(4, 10, 5)));
-        Assert.True(sight.Visible(eye, Vector3.forward, observer, watched, target, observer));
+        Assert.True(sight.Visible(eye, Vector3.forward, observer, watched, target, new GameObject("Root").transform));
         Box(new GameObject("Wall").transform, 3);
         Assert.False(sight.Visible(eye, Vector3.forward, observer, watched, target, observer));
     }
