@@ -12,7 +12,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppStructArray(int length) => _items = new T[length];
         public int Length => _items.Length;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
-        public T[] ToArray() => (T[])_items.Clone();
     }
 }
 namespace Il2CppInterop.Runtime

@@ -11,7 +11,6 @@ public struct Vector2
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => default;
-    public override string ToString() => $"({x:F2}, {y:F2})";
 }
 
 public struct Vector3
@@ -21,7 +20,6 @@ public struct Vector3
     public static Vector3 zero => default;
     public static Vector3 one => new(1, 1, 1);
     public static Vector3 forward => new(0, 0, 1);
-    public static Vector3 up => new(0, 1, 0);
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
@@ -84,7 +82,6 @@ public struct Color
         t = Mathf.Clamp01(t);
         return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
     }
-    public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
 }
 
 public struct Bounds
