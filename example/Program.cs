@@ -1,6 +1,5 @@
 // The start: the host's part for the mod over a stand-in scene. With "lobby", a Fusion lobby is
 // open and a remote player watches too, publishing a freeze of his own.
-using BoneLib.BoneMenu;
 using CoilHead.Example;
 using LabFusion.Player;
 using UnityEngine;
@@ -14,8 +13,7 @@ LabFusion.Entities.NetworkPlayer? remote = null;
 if (lobby) { scene.OpenLobby(); remote = scene.AddRemote(new(-1.5f, 0, 3)); }
 scene.Frame(mod);
 // Players, then NPCs, then Both.
-for (int presses = lobby ? 2 : 1; presses > 0; presses--) Scene.Menu<EnumElement>("Who can freeze you").Press();
-Scene.Menu<BoolElement>("Enable Coil Head").Press();
+Scene.Enable(lobby ? 2 : 1);
 
 string token = Guid.NewGuid().ToString("N");
 long sequence = 0;
@@ -25,7 +23,7 @@ for (int second = 1; second <= 45; second++)
     for (int frame = 0; frame < 90; frame++)
     {
         double now = Time.realtimeSinceStartupAsDouble, elapsed = now - start;
-        if (elapsed >= 8 && elapsed < 8 + Scene.Step) { Console.WriteLine("-- the NPC turns away"); Scene.Face(scene.Npc.behaviour.eyeTran, scene.Npc.transform.position + new Vector3(0, 1.6f, 10)); }
+        if (elapsed >= 8 && elapsed < 8 + Scene.Step) { Console.WriteLine("-- the NPC turns away"); scene.TurnNpcAway(); }
         // The remote player stays frozen for his first 12 seconds, renewing as RemoteFreeze.Publish does.
         if (remote != null && now >= nextWrite)
         {

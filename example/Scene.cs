@@ -115,6 +115,15 @@ public sealed class Scene
         return player;
     }
 
+    /// <summary>Presses "Who can freeze you" that many times from Players, then "Enable Coil Head".</summary>
+    public static void Enable(int modePresses)
+    {
+        for (int press = 0; press < modePresses; press++) Menu<EnumElement>("Who can freeze you").Press();
+        Menu<BoolElement>("Enable Coil Head").Press();
+    }
+
+    public void TurnNpcAway() => Face(Npc.behaviour.eyeTran, Npc.transform.position + new Vector3(0, 1.6f, 10));
+
     /// <summary>One frame: the fixed step, then update, late update, the rigs' post-late update
     /// and the before-render callbacks.</summary>
     public void Frame(MelonMod mod)
@@ -123,12 +132,13 @@ public sealed class Scene
         Graphics.Draws.Clear();
         foreach (var player in NetworkPlayer.Players)
             if (player.RigSkeleton != null) { var pose = new RigPose(); pose.ReadSkeleton(player.RigSkeleton); player.RigPose = pose; }
-        foreach (var rig in Object.FindObjectsOfType<RigManager>())
+        var rigs = Object.FindObjectsOfType<RigManager>();
+        foreach (var rig in rigs)
             foreach (var body in rig.physicsRig.selfRbs) body.position += Walk * (float)Step;
         mod.OnFixedUpdate();
         mod.OnUpdate();
         mod.OnLateUpdate();
-        foreach (var rig in Object.FindObjectsOfType<RigManager>()) rig.OnPostLateUpdate?.Invoke();
+        foreach (var rig in rigs) rig.OnPostLateUpdate?.Invoke();
         Application.onBeforeRender?.Invoke();
     }
 

@@ -188,7 +188,8 @@ namespace CoilHead
                 }
                 if(observer.Watching&&now-observer.LastCheck<=.35f&&(SightQuery.InCone(eye,forward,head)||SightQuery.InCone(eye,forward,midsection)||SightQuery.InCone(eye,forward,pelvis)))watchers.Add(player);
             }
-            foreach(var gone in _players.Keys.Where(p=>!NetworkPlayer.Players.Contains(p)).ToList())_players.Remove(gone);
+            // Departed players are dropped; the roster is compared only when it holds fewer players than are kept.
+            if(_players.Count>NetworkPlayer.Players.Count)foreach(var gone in _players.Keys.Where(p=>!NetworkPlayer.Players.Contains(p)).ToList())_players.Remove(gone);
         }
         internal void Clear()=>_players.Clear();
     }

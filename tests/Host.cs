@@ -27,12 +27,7 @@ public abstract class Host : IDisposable
 
     protected string Log => _log.ToString();
     protected void Run(double seconds) => Scene.Run(Mod, seconds);
-    /// <summary>Presses "Who can freeze you" that many times from Players, then enables.</summary>
-    protected void Enable(int modePresses)
-    {
-        for (int i = 0; i < modePresses; i++) Scene.Menu<BoneLib.BoneMenu.EnumElement>("Who can freeze you").Press();
-        Scene.Menu<BoneLib.BoneMenu.BoolElement>("Enable Coil Head").Press();
-    }
+    protected static void Near(UnityEngine.Vector3 expected, UnityEngine.Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, $"{expected} != {actual}");
     protected const int NPCs = 1, Both = 2;
 
     public void Dispose() { Mod.OnDeinitializeMelon(); Console.SetOut(_console); }

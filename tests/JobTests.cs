@@ -16,8 +16,6 @@ public sealed class JobTests : Host
     private Vector3 Pelvis => Scene.Rig.physicsRig.m_pelvis.position;
     private static Element StatusLine => Page.Root!.Find<Page>("Coil Head").Elements[0];
     private static Page Sub(string name) => Page.Root!.Find<Page>("Coil Head").Find<Page>(name);
-    private void TurnNpcAway() => Scene.Face(Scene.Npc.behaviour.eyeTran, Scene.Npc.transform.position + new Vector3(0, 1.6f, 10));
-    internal static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, $"{expected} != {actual}");
 
     [Fact]
     public void LoadFindsTheModByItsMelonInfoAndReadsTheSavedSettings()
@@ -26,7 +24,7 @@ public sealed class JobTests : Host
         File.WriteAllText("UserData/MelonPreferences.cfg", "[MannequinMod]\nLookSeconds = 4\nFreezeSeconds = 30\n");
         Mod.OnDeinitializeMelon();
         Mod = Scene.Load(); Page.Root = new("Root", Color.white); Scene.Frame(Mod);
-        Enable(NPCs);
+        Scene.Enable(NPCs);
         Assert.Contains("[Coil Head] Coil Head 1.2.7 loaded [shared PC/Quest; Fusion 1.14.3 compatibility checked].", Log);
         Assert.Contains("Coil Head enabled. Look time 4s; release delay 2s; freeze 30s; cooldown 20s.", Log);
     }
@@ -56,7 +54,7 @@ public sealed class JobTests : Host
     [Fact]
     public void EnableThenEmergencyReleaseFreesAndDisables()
     {
-        Enable(NPCs); Run(3);
+        Scene.Enable(NPCs); Run(3);
         Assert.StartsWith("FROZEN", StatusLine.ElementName);
         Scene.Menu<FunctionElement>("Emergency release / disable").Press();
         Scene.Walk = new(1, 0, 0); var held = Pelvis; Run(.5);
@@ -71,7 +69,7 @@ public sealed class JobTests : Host
     public void AnNpcThatSeesThePlayerFreezesHimButNotThroughAWall(bool wall)
     {
         if (wall) { var box = new GameObject("Wall").AddComponent<BoxCollider>(); box.transform.position = new(0, 1, 2); box.size = new(4, 4, .2f); }
-        Enable(NPCs); Run(3);
+        Scene.Enable(NPCs); Run(3);
         Assert.Equal(!wall, Log.Contains("Frozen: 0 player(s), 1 NPC(s)."));
     }
 
@@ -79,19 +77,19 @@ public sealed class JobTests : Host
     public void AFusionPlayerWhoseFreshGazeSeesThePlayerWatches()
     {
         Scene.OpenLobby(); Scene.AddRemote(new(-1.5f, 0, 3));
-        Enable(0); Run(3);
+        Scene.Enable(0); Run(3);
         Assert.Contains("Frozen: 1 player(s), 0 NPC(s).", Log);
     }
 
     [Fact]
     public void FreezeCycleHoldsThePoseThenReleasesCountsDownAndCoolsDown()
     {
-        Scene.Walk = new(.5f, 0, 0); Enable(NPCs);
+        Scene.Walk = new(.5f, 0, 0); Scene.Enable(NPCs);
         Run(2); Assert.StartsWith("LOOK TIME", StatusLine.ElementName);
         Run(1); var held = Pelvis;
         Assert.StartsWith("FROZEN", StatusLine.ElementName); Assert.Equal(new Color(1, .9f, .08f), StatusLine.ElementColor);
         Run(2); Near(held, Pelvis);
-        TurnNpcAway(); Run(1.9);
+        Scene.TurnNpcAway(); Run(1.9);
         Assert.StartsWith("FROZEN", StatusLine.ElementName);
         Run(.3);
         Assert.Contains("Released: unseen; pose callbacks cleared.", Log);
@@ -105,7 +103,7 @@ public sealed class JobTests : Host
     [Fact]
     public void CountdownHudShowsTheSecondsInTheHeadsetCorner()
     {
-        Enable(NPCs); Run(3);
+        Scene.Enable(NPCs); Run(3);
         var text = Assert.Single(Object.FindObjectsOfType<UnityEngine.UI.Text>());
         var root = text.transform.parent!;
         Assert.Equal(("20", 5), (text.text, text.gameObject.layer));
@@ -118,7 +116,7 @@ public sealed class JobTests : Host
     [Fact]
     public void WatcherOutlinesDrawInTheChosenColourAndNotWhenSwitchedOff()
     {
-        Enable(NPCs); Run(.5);
+        Scene.Enable(NPCs); Run(.5);
         var draw = Assert.Single(Graphics.Draws);
         Assert.Equal((5, new Color(1, .9f, .02f)), (draw.Layer, draw.Color));
         Near(new(0, 1, 4), draw.Matrix.MultiplyPoint3x4(Vector3.zero));
@@ -134,7 +132,7 @@ public sealed class JobTests : Host
         Application.platform = platform;
         var readSkeleton = AccessTools.Method(typeof(RigPose), nameof(RigPose.ReadSkeleton));
         int hooks = Harmony.GetPatchInfo(readSkeleton)?.Postfixes.Count ?? 0;
-        Scene.OpenLobby(); Enable(NPCs); Run(3);
+        Scene.OpenLobby(); Scene.Enable(NPCs); Run(3);
         var hand = Scene.Rig.physicsRig.leftHand!;
         var frozen = hand.position; hand.position += new Vector3(0, 0, 1);
         var sent = new RigPose(); sent.ReadSkeleton(new(Scene.Rig));
@@ -157,7 +155,7 @@ public sealed class JobTests : Host
         var remote = Scene.AddRemote(new(-1.5f, 0, 3));
         var peer = remote.PlayerID!.Metadata!.Metadata;
         var remotePelvis = remote.RigRefs!.RigManager!.physicsRig.m_pelvis;
-        Enable(Both); Run(3);
+        Scene.Enable(Both); Run(3);
         Assert.Matches(@"^F\|[0-9a-f]{32}\|\d+\|20$", LocalPlayer.Metadata!.Metadata.Values[Key]);
         Scene.Walk = new(1, 0, 0);
         peer.TrySetMetadata(Key, "F|peer|1|10"); Run(.4);
@@ -173,7 +171,7 @@ public sealed class JobTests : Host
     [Fact]
     public void TwoQuickTapsOfBothTriggersWithYAndBDisable()
     {
-        Enable(NPCs); Run(.2);
+        Scene.Enable(NPCs); Run(.2);
         for (int tap = 0; tap < 2; tap++)
             foreach (bool down in new[] { true, false })
             {
@@ -188,7 +186,7 @@ public sealed class JobTests : Host
     public void OnAndroidTheEmbeddedBundleSuppliesTheCountdownShader(RuntimePlatform platform, string shader)
     {
         Application.platform = platform;
-        Enable(NPCs); Run(3);
+        Scene.Enable(NPCs); Run(3);
         Assert.Equal(shader, Assert.Single(Object.FindObjectsOfType<UnityEngine.UI.Text>()).material!.shader.name);
     }
 
@@ -197,7 +195,7 @@ public sealed class JobTests : Host
     {
         Scene.OpenLobby(); var remote = Scene.AddRemote(new(-1.5f, 0, 3));
         remote.PlayerID!.Metadata!.Metadata.TrySetMetadata(Key, "F|peer|1|10");
-        Enable(Both); Run(3);
+        Scene.Enable(Both); Run(3);
         Mod.OnSceneWasLoaded(1, "Next");
         Assert.Null(Scene.Rig.OnPostLateUpdate); Assert.Null(remote.RigRefs!.RigManager!.OnPostLateUpdate); Assert.Null(Application.onBeforeRender);
         Assert.Empty(Object.FindObjectsOfType<UnityEngine.UI.Text>());

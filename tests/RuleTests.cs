@@ -110,7 +110,7 @@ public sealed class RuleTests : Host
         var pose = new PoseLock(() => now, localOwner: false);
         pose.Capture(rig, 1);
         pelvis.position = new(5, 5, 5); pose.Hold();
-        JobTests.Near(new(0, 1, 0), pelvis.position);
+        Near(new(0, 1, 0), pelvis.position);
         now = .4; pelvis.position = new(5, 5, 5); pose.Hold();
         Assert.Equal((false, 5f), (pose.Active, pelvis.position.x));
         pose.Capture(rig, 1);
@@ -118,7 +118,7 @@ public sealed class RuleTests : Host
         Assert.Equal(1.6, now, 3);
         pose.Capture(rig, 1);
         spine.localPosition = new(2, 2, 2); pose.Release();
-        JobTests.Near(new(0, .3f, 0), spine.localPosition);
+        Near(new(0, .3f, 0), spine.localPosition);
         pose.StopTracking();
     }
 
@@ -140,7 +140,7 @@ public sealed class RuleTests : Host
         Assert.Equal((true, 1), (reading.Visible, reading.Seconds)); Assert.Equal(.01f, reading.Fraction, 3);
         Assert.False(CountdownReading.Read(false, timer).Visible);
         Assert.Equal(CountdownPlacement.Fallback(1.15f), CountdownPlacement.Position(1.15f, 0, 0, 1, 0, 1, 0, 1, 0));
-        JobTests.Near(new(-.345f, -.276f, 1.15f), CountdownPlacement.Position(1.15f, 1, 0, 1, 0, 1, 0, 1, 0));
+        Near(new(-.345f, -.276f, 1.15f), CountdownPlacement.Position(1.15f, 1, 0, 1, 0, 1, 0, 1, 0));
     }
 
     [Fact]
@@ -164,8 +164,8 @@ public sealed class RuleTests : Host
         Assert.False(PlayerGaze.TryRead(remote, 10, out _, out _));
         Received();
         Assert.True(PlayerGaze.TryRead(remote, 10.1, out var eye, out var forward));
-        JobTests.Near(new(0, 1.7f, 3), eye);
-        JobTests.Near(new(0, 0, -1), forward);
+        Near(new(0, 1.7f, 3), eye);
+        Near(new(0, 0, -1), forward);
         Assert.False(PlayerGaze.TryRead(remote, 10.5, out _, out _));
     }
 }
