@@ -118,7 +118,7 @@ internal sealed class PlayerSilhouetteRenderer : IDisposable
                 // With a finite scanTime, the snapshot is rebaked only for a newer scan. Without
                 // one, it rebakes every 0.2 s or when the scale changes.
                 bool scanNewer = hiResScan && scanTime > cached.ScanTime;
-                bool scaleChanged = skinned != null && cached.HasSnapshot && !EchoMeshSpace.SameScale(cached.BakedScale, drawScale);
+                bool scaleChanged = skinned != null && cached.HasSnapshot && !EchoMeshSpace.SameScale(cached.BakedScale, drawScale), baked = false;
                 if ((!hiResScan || scanNewer) && (now >= cached.NextBake || scaleChanged) && _bakes > 0 && sourceVertices <= _bakeVertices)
                 {
                     _bakes--; _bakeVertices -= sourceVertices; target.NextMesh = (index + 1) % count;
@@ -141,7 +141,7 @@ internal sealed class PlayerSilhouetteRenderer : IDisposable
                     { cached.White = new Il2CppStructArray<Color>(vc); for (int c = 0; c < vc; c++) cached.White[c] = Color.white; }
                     cached.Mesh.SetColors(cached.White);
                     cached.BakedScale = drawScale;
-                    cached.HasSnapshot = true;
+                    cached.HasSnapshot = baked = true;
                     cached.NextBake = skinned != null
                         ? now + (sourceVertices > MaxMeshVertices ? 0.35f : 0.2f)
                         : float.PositiveInfinity;
@@ -159,7 +159,8 @@ internal sealed class PlayerSilhouetteRenderer : IDisposable
                     if (now >= _nextWarning) { _nextWarning = now + 10f; _warning("Skipped an invalid or oversized watcher mesh snapshot."); }
                     continue;
                 }
-                if (scanNewer) { cached.ScanTime = scanTime; cached.ScanMatrix = matrix; cached.HasScanMatrix = true; }
+                // A scan is kept only once the snapshot shows it; until then the bake is retried.
+                if (scanNewer && (baked || skinned == null)) { cached.ScanTime = scanTime; cached.ScanMatrix = matrix; cached.HasScanMatrix = true; }
                 for (int s = 0; s < cached.Mesh.subMeshCount; s++)
                 {
                     if (remaining <= 0 || _draws <= 0) break;

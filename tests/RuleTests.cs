@@ -156,6 +156,22 @@ public sealed class RuleTests : Host
     }
 
     [Fact]
+    public void ANewerScanIsBakedOnceTheBakeTimerAllows()
+    {
+        var renderer = new PlayerSilhouetteRenderer(_ => { });
+        var skin = new GameObject("Watcher").AddComponent<SkinnedMeshRenderer>();
+        skin.sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.one } };
+        var target = new SilhouetteTarget(skin.transform);
+        foreach (var (now, scan) in new[] { (0f, 0f), (.1f, .1f), (.3f, .1f) })
+        {
+            renderer.BeginFrame(now); Graphics.Draws.Clear();
+            renderer.Draw(now, target, true, 1, 0, Color.red, scanTime: scan);
+            skin.sharedMesh.vertices = new[] { Vector3.zero, Vector3.one * 2 };
+        }
+        Assert.Equal(Vector3.one * 2, Assert.Single(Graphics.Draws).Mesh.vertices[1]);
+    }
+
+    [Fact]
     public void PlayerGazeReadsOnlyAFreshPose()
     {
         var remote = Scene.AddRemote(new(0, 0, 3));
