@@ -39,7 +39,7 @@ public sealed class CoilHeadMod : MelonMod
         _settings.Load();
         _timer.Configure(_settings.FreezeSeconds,_settings.CooldownSeconds,_settings.LookSeconds,_settings.ReleaseSeconds);
         SightQuery.ViewAngle=_settings.ViewAngle;
-        LoggerInstance.Msg($"Coil Head 1.2.7 loaded [shared PC/Quest; Fusion 1.14.3 compatibility checked]. Pose-only freezing; no native rig detours.");
+        LoggerInstance.Msg("Coil Head 1.2.7 loaded [shared PC/Quest; Fusion 1.14.3 compatibility checked]. Pose-only freezing; no native rig detours.");
     }
 
     private void Menu()
@@ -224,8 +224,7 @@ internal sealed class CountdownHud:IDisposable
         // Kept at least 0.3 beyond the near clip plane so the text is never clipped, and never
         // closer than 1.15.
         float distance=Math.Max(1.15f,camera.nearClipPlane+.3f);
-        var corner=CornerPosition(camera,distance);
-        root.localPosition=corner;
+        root.localPosition=CornerPosition(camera,distance);
         root.localRotation=Quaternion.identity;
         // Scale grows with distance so the canvas covers the same share of the view at any depth;
         // at 1.15 the scale is about 0.00098.

@@ -70,10 +70,9 @@ internal sealed class PlayerSilhouetteRenderer : IDisposable
         var drawColor = color;
         if (voiceGlow > 0f)
         {
-            float g = Mathf.Clamp01(voiceGlow);
             // Voice glow moves the colour up to 60% toward near-white and keeps alpha. For
             // example, a glow of 0.5 gives a 30% blend.
-            drawColor = Color.Lerp(drawColor, new Color(1f, 1f, .95f, alpha), g * 0.6f);
+            drawColor = Color.Lerp(drawColor, new Color(1f, 1f, .95f, alpha), Mathf.Clamp01(voiceGlow) * 0.6f);
         }
         _block!.Clear(); _block.SetColor("_Color", drawColor);
         // At most 8 renderers and 64 draw calls per target per call.

@@ -94,7 +94,7 @@ internal sealed class PoseLock
             if (rb != null) _historyBodies[i] = new(rb, rb.position, rb.rotation);
         }
         for (int i = 0; i < _historyBones.Count; i++)
-            if (_historyBones[i].Value != null) _historyBones[i] = ReadBone(_historyBones[i].Value!);
+            if (_historyBones[i].Value != null) _historyBones[i] = ReadBone(_historyBones[i].Value);
         if (_localOwner) _historyPose!.ReadSkeleton(_skeleton!);
         _historyTime = _clock();
     }
@@ -112,7 +112,7 @@ internal sealed class PoseLock
             // A jump of more than 2 units (squared distance 4) in the first body since the last
             // record counts as a teleport, and forces a fresh snapshot.
             bool localMigration = _historyBodies.Count > 0 &&
-                (_historyBodies[0].Value!.position - _historyBodies[0].Position).sqrMagnitude > 4f;
+                (_historyBodies[0].Value.position - _historyBodies[0].Position).sqrMagnitude > 4f;
 
             // History older than 0.2 s, or stamped in the future, is re-read rather than frozen
             // stale.
@@ -123,10 +123,9 @@ internal sealed class PoseLock
             _networkPose = _historyPose;
             if (_networkPose != null)
             {
-                var z = Vector3.zero;
                 // Zeroing pelvis velocity and thumbstick input keeps the frozen network pose from
                 // implying motion.
-                _networkPose.PelvisPose.AngularVelocity = _networkPose.PelvisPose.Velocity = z;
+                _networkPose.PelvisPose.AngularVelocity = _networkPose.PelvisPose.Velocity = Vector3.zero;
                 _networkPose.LeftController.ThumbstickAxis = _networkPose.RightController.ThumbstickAxis = Vector2.zero;
             }
 
