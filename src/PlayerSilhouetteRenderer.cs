@@ -113,12 +113,12 @@ internal sealed class PlayerSilhouetteRenderer : IDisposable
                     _meshes[key] = cached; _cachedVertices += sourceVertices;
                 }
                 cached.LastSeen = now;
-                bool hiResScan = float.IsFinite(scanTime);
+                bool hasScan = float.IsFinite(scanTime);
                 // With a finite scanTime, the snapshot is rebaked only for a newer scan. Without
                 // one, it rebakes every 0.2 s or when the scale changes.
-                bool scanNewer = hiResScan && scanTime > cached.ScanTime;
+                bool scanNewer = hasScan && scanTime > cached.ScanTime;
                 bool scaleChanged = skinned != null && cached.HasSnapshot && !EchoMeshSpace.SameScale(cached.BakedScale, drawScale), baked = false;
-                if ((!hiResScan || scanNewer) && (now >= cached.NextBake || scaleChanged) && _bakes > 0 && sourceVertices <= _bakeVertices)
+                if ((!hasScan || scanNewer) && (now >= cached.NextBake || scaleChanged) && _bakes > 0 && sourceVertices <= _bakeVertices)
                 {
                     _bakes--; _bakeVertices -= sourceVertices; target.NextMesh = (index + 1) % count;
                     // Cleared before baking so a bake that throws leaves nothing half-built to
@@ -148,10 +148,10 @@ internal sealed class PlayerSilhouetteRenderer : IDisposable
                 // Without a scan, a skinned snapshot baked at another scale is skipped rather than
                 // drawn at the wrong size.
                 if (!cached.HasSnapshot || cached.Mesh.vertexCount == 0 ||
-                    !hiResScan && skinned != null && !EchoMeshSpace.SameScale(cached.BakedScale, drawScale)) continue;
+                    !hasScan && skinned != null && !EchoMeshSpace.SameScale(cached.BakedScale, drawScale)) continue;
                 Matrix4x4 matrix;
                 // Within one scan, the matrix stays frozen at where the mesh was when scanned.
-                if (hiResScan && !scanNewer && cached.HasScanMatrix) matrix = cached.ScanMatrix;
+                if (hasScan && !scanNewer && cached.HasScanMatrix) matrix = cached.ScanMatrix;
                 else if (!EchoMeshSpace.TryGetDrawMatrix(renderer, skinned, cached.Mesh, out matrix))
                 {
                     // Warnings are limited to one per 10 s, shared with the catch below.

@@ -111,12 +111,12 @@ internal sealed class PoseLock
         {
             // A jump of more than 2 units (squared distance 4) in the first body since the last
             // record counts as a teleport, and forces a fresh snapshot.
-            bool localMigration = _historyBodies.Count > 0 &&
+            bool teleported = _historyBodies.Count > 0 &&
                 (_historyBodies[0].Value.position - _historyBodies[0].Position).sqrMagnitude > 4f;
 
             // History older than 0.2 s, or stamped in the future, is re-read rather than frozen
             // stale.
-            if (now < _historyTime || now - _historyTime > .2 || localMigration) Record();
+            if (now < _historyTime || now - _historyTime > .2 || teleported) Record();
             foreach (var body in _historyBodies)
                 if (body.Value != null) _bodies.Add(body);
             _bones.AddRange(_historyBones);
