@@ -1,4 +1,4 @@
-// The start: the host's part for the mod over a stand-in scene. With "lobby", a Fusion lobby is
+// Runs the mod over a stand-in scene, doing the host's part. With "lobby", a Fusion lobby is
 // open and a remote player watches too, publishing a freeze of his own.
 using CoilHead.Example;
 using LabFusion.Player;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace CoilHead.Tests;
 
-/// <summary>The rules the jobs rest on, class by class.</summary>
+/// <summary>The rules the features rest on, class by class.</summary>
 public sealed class RuleTests : Host
 {
     private static WatchTimer Timer() { var timer = new WatchTimer(); timer.Configure(20, 20, 2.5f, 2); timer.Tick(true, false, 0); return timer; }

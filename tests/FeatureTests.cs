@@ -9,8 +9,8 @@ using Object = UnityEngine.Object;
 
 namespace CoilHead.Tests;
 
-/// <summary>One test a job, through CoilHeadMod as the host drives it.</summary>
-public sealed class JobTests : Host
+/// <summary>One test a feature, through CoilHeadMod as the host drives it.</summary>
+public sealed class FeatureTests : Host
 {
     private const string Key = "MannequinMod.Pose.v1";
     private Vector3 Pelvis => Scene.Rig.physicsRig.m_pelvis.position;
